@@ -65,4 +65,8 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Abstractions
         IEnumerable<T> GetValuesOrDefault<T>(string key, InputOptions<T> inputOptions = null) where T : struct;
     }
 
+    /// <summary>Abstraction that is used user facing for the certificates configuration</summary>
+    public interface IAppCertificatesConfiguration : IAppConfiguration<System.Security.Cryptography.X509Certificates.X509Certificate2>
+    {
+    }
 }

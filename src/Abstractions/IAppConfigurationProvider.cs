@@ -32,4 +32,9 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Abstractions
         /// <param name="key"></param>
         void Refresh(string key);
     }
+
+    /// <summary>Abstraction of a provider of string settings</summary>
+    public interface IAppSettingsProvider : IAppConfigurationProvider<string>
+    {
+    }
 }

@@ -125,4 +125,11 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
         /// </summary>
         new Lazy<ICacheContainer<TCacheValueType>> this[string key] { get; }
     }
+
+    /// <summary>
+    /// An in-memory store of Lazy cache containers.
+    /// </summary>
+    public interface IInMemoryCacheProvider<TCacheValueType> : IGenericCacheContainerCacheProvider<TCacheValueType>
+    {
+    }
 }

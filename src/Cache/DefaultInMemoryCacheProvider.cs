@@ -92,7 +92,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
         }
 
         /// <see cref="IGenericCacheContainerCacheProvider{TCacheValueType}.GetOrAdd(string,TCacheValueType,ILogger,double?)"/>
-        Lazy<ICacheContainer<TCacheValueType>> IGenericCacheContainerCacheProvider<TCacheValueType>.GetOrAdd(string key, TCacheValueType values, ILogger logger, double? expireDuration) => GetOrAdd(key, values, logger, expireDuration);
+        Lazy<ICacheContainer<TCacheValueType>> IGenericCacheContainerCacheProvider<TCacheValueType>.GetOrAdd(string key, TCacheValueType values, ILogger logger, double? expireDuration) => (Lazy<ICacheContainer<TCacheValueType>>)GetOrAdd(key, values, logger, expireDuration);
         
         /// <see cref="IGenericCacheContainerCacheProvider{TCacheValueType}.GetOrAdd(string,Func{Task{TCacheValueType}},ILogger,double?)"/>
         Lazy<ICacheContainer<TCacheValueType>> IGenericCacheContainerCacheProvider<TCacheValueType>.GetOrAdd(string key, Func<Task<TCacheValueType>> valuesFunc, ILogger logger, double? expireDuration)
