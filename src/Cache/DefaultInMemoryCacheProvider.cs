@@ -185,7 +185,12 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
             }
         }
 
-        protected override bool InternalTryGetValue(string key, out object result) => (this as ICacheProvider<TCacheValueType>).TryGetValue(key, out result);
+        protected override bool InternalTryGetValue(string key, out object result)
+        {
+            var b = (this as IGenericCacheContainerCacheProvider<TCacheValueType>).TryGetValue(key, out var r);
+            result = r;
+            return b;
+        }
         protected override object InternalGetOrAdd(string key, Func<Task<TCacheValueType>> valuesFunc, ILogger logger, double? expireDuration = null) => (this as IGenericCacheContainerCacheProvider<TCacheValueType>).GetOrAdd(key, valuesFunc, logger, expireDuration);
         protected override bool InternalTryAdd(string key, Func<Task<TCacheValueType>> valuesFunc, ILogger logger, double? expireDuration = null) =>
             (this as IGenericCacheContainerCacheProvider<TCacheValueType>).TryAdd(key, valuesFunc, logger, expireDuration);

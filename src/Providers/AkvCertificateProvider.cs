@@ -57,8 +57,9 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
         {
             var result = InternalGet(key, inOptions);
             // A missing certificate is handed to the next provider in the chain; with no next
-            // provider the result is null, not an empty ConfigResult.
-            return result.Result != null ? result : Next?.Get(key, inOptions);
+            // provider the result is null, not an empty ConfigResult. A version check is the
+            // vault's alone, so its result is returned as it is.
+            return result.Result != null || inOptions?.CacheVersionRefreshOptions != null ? result : Next?.Get(key, inOptions);
         }
 
         /// <summary>
