@@ -11,7 +11,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration
     /// </summary>
     public static class ConfigurationOptionsManager
     {
-        public const string OptionsFileName = "ConfigurationOptions.xml";
+        private const string OptionsFileName = "ConfigurationOptions.xml";
         private const string OptionsCacheKey = "ConfigurationOptions";
         private static readonly object StoreLock = new object();
 

@@ -9,7 +9,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.MsalIdentityModel
     /// </summary>
     public static class MsalTokenProvider
     {
-        public const string CertificateAccessType = "Certificate";
+        private const string CertificateAccessType = "Certificate";
 
         public static string GetAccessToken(Utility.AccessTokenParameters parameters)
         {
