@@ -29,7 +29,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
             // with prefix "Prod" and splitter ":" the order is "Prod:key", then "key". The first
             // non-null result wins; otherwise the lookup passes to the next provider, or null
             // comes back at the end of the chain.
-            return Utility.AddRange(prefixOptions.ConfigurationPrefixes.Select(x => SetPrefix(x, prefixOptions.PrefixSplitter) + key).ToList(), new[] { key }).Any(x => (value = InternalGet(x, inOptions)) != null)
+            return Utility.AddRange(prefixOptions.ConfigurationPrefixes.Select(x => SetPrefix(x, prefixOptions.PrefixSplitter) + key).ToList(), new[] { key }).Any(x => (X509Certificate2)(value = InternalGet(x, inOptions)) != null)
                        ? value
                        : Next?.Get(key, inOptions);
         }

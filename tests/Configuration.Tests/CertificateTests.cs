@@ -14,6 +14,8 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Tests
 
             Assert.Equal(inVault.Thumbprint, AppCertificates.GetCertificate("AppCert").Thumbprint);
             Assert.Equal(inStore.Thumbprint, AppCertificates.Get(inStore.Thumbprint).Result.Thumbprint);
+            var prefixed = new InputCertOptions { ConfigurationPrefixOptions = new PrefixOptions { ConfigurationPrefix = "team", PrefixSplitter = "-", EnablePrefixBasedSearch = true } };
+            Assert.Equal(inStore.Thumbprint, AppCertificates.Get(inStore.Thumbprint, prefixed).Result.Thumbprint);
             Assert.Null(AppCertificates.Get("NoSuchCert").Result);
 
             var renewed = StandIn.NewCertificate("renewed");

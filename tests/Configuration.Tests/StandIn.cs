@@ -24,7 +24,8 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Tests
             {
                 var secrets = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path));
                 secrets[name] = value;
-                File.WriteAllText(path, JsonSerializer.Serialize(secrets));
+                File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(secrets));
+                File.Move(path + ".tmp", path, true);
             }
         }
 
