@@ -153,11 +153,14 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration
             // the version check runs against the secrets vault.
             inOptions = AppConfiguration.SetRefreshOptions(expireDuration, inOptions, SecretType.Cert);
             var result = AppConfiguration.Get(key, inOptions);
-            // Only the default certificate configuration is cleared here, even when the options
-            // name another alias.
+            // The certificate configuration of the alias the options name is cleared, else the
+            // default one.
             if (result.HasRefreshed)
             {
-                Refresh();
+                if (inOptions?.ConfigurationAlias is null)
+                    Refresh();
+                else
+                    GetCurrent(inOptions.ConfigurationAlias).Refresh();
             }
 
             return result;

@@ -38,20 +38,19 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration
                 if (properties == null)
                     properties = new Dictionary<string, string>(requestParam.CustomAttributes.Count + 2);
 
-                // Dictionary.Add throws on a duplicate key, so properties that already hold any of
-                // these keys make the merge throw.
+                // The request values overwrite properties that already hold any of these keys.
                 if (!string.IsNullOrWhiteSpace(requestParam.CorrelationId))
-                    properties.Add(RequestParameters.CorrelationIdKey, requestParam.CorrelationId);
+                    properties[RequestParameters.CorrelationIdKey] = requestParam.CorrelationId;
 
                 // Joins the headers with ", " and trims the leading separator. Example: [a, b]
                 // becomes "a, b".
                 if (requestParam.TestHeaderList?.Any() is true)
-                    properties.Add(RequestParameters.TestHeaderName,
+                    properties[RequestParameters.TestHeaderName] =
                         requestParam.TestHeaderList
-                            .Aggregate(string.Empty, (current, next) => $"{current}, {next}").Trim(',', ' '));
+                            .Aggregate(string.Empty, (current, next) => $"{current}, {next}").Trim(',', ' ');
 
                 foreach (var property in requestParam.CustomAttributes)
-                    properties.Add(property.Key, property.Value?.ToString());
+                    properties[property.Key] = property.Value?.ToString();
             }
 
             properties = PostMergeRequestParameters != null ? PostMergeRequestParameters(properties) : properties;

@@ -144,7 +144,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Akv
                 var backoffDelta = new TimeSpan(0, 0, keyVaultTransience?.DefaultBackoffDelta ?? 10);
                 var maxBackoff = new TimeSpan(0, 0, keyVaultTransience?.DefaultMaxBackoff ?? 10);
                 var minBackoff = new TimeSpan(0, 0, keyVaultTransience?.DefaultMinBackoff ?? 1);
-                ((KeyVaultClient) KeyVaultClientInstance)?.SetRetryPolicy(new
+                ((KeyVaultClient) _keyVaultClientInstance)?.SetRetryPolicy(new
                     RetryPolicy<HttpStatusCodeErrorDetectionStrategy>(new
                         ExponentialBackoffRetryStrategy(_defaultNumberOfAttempts, minBackoff, maxBackoff, backoffDelta)));
             }

@@ -94,9 +94,9 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
         public virtual void ForceRefresh()
         {
             // Moving the timestamp back by ExpireDuration plus one hour makes IsExpired true
-            // whenever ExpireDuration is nonzero.
+            // whenever ExpireDuration is nonzero; the refresh runs even when it is not.
             RefreshDateTime = RefreshDateTime.AddHours(-ExpireDuration - 1);
-            InternalRefresh();
+            InternalRefresh(true);
         }
 
         protected virtual void Load()
@@ -120,13 +120,13 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
             });
         }
 
-        private void InternalRefresh()
+        private void InternalRefresh(bool force = false)
         {
             if (RefreshAction != null)
             {
                 // When RefreshAction is set, it alone handles refresh, without the lock and
                 // without calling Load.
-                if (IsExpired)
+                if (force || IsExpired)
                 {
                     RefreshAction();
                 }
@@ -137,7 +137,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
                 {
                     // Checked again inside the lock so threads that were waiting do not reload
                     // after the first one has finished.
-                    if (IsExpired)
+                    if (force || IsExpired)
                     {
                         Load();
                     }

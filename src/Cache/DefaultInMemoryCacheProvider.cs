@@ -33,7 +33,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
             // copy are left out.
             var cacheKeys = @this.GetCurrentCacheKeys;
             return @this.CacheDictionary
-                .Where(x => cacheKeys.Contains(x.Key, StringComparer.OrdinalIgnoreCase))
+                .Where(x => cacheKeys.Contains(@this.GetNonPrefixedKey(x.Key), StringComparer.OrdinalIgnoreCase))
                 .ToDictionary(x => x.Key, x => x.Value);
         }
 

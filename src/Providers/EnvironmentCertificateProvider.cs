@@ -72,9 +72,9 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
             return _stores.SelectMany(
                 x =>
                     {
-                        var store = new X509Store(x.Item1, x.Item2);
+                        using var store = new X509Store(x.Item1, x.Item2);
                         store.Open(OpenFlags.ReadOnly);
-                        return store.Certificates.OfType<X509Certificate2>().Select(z => z.Thumbprint);
+                        return store.Certificates.OfType<X509Certificate2>().Select(z => z.Thumbprint).ToList();
                     });
         }
 
@@ -99,7 +99,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
                 return (ConfigResult<X509Certificate2>)_stores.Select(
                                                        x =>
                                                            {
-                                                               var store = new X509Store(x.Item1, x.Item2);
+                                                               using var store = new X509Store(x.Item1, x.Item2);
                                                                store.Open(OpenFlags.ReadOnly);
                                                                // The final false argument means certificates are
                                                                // returned whether or not they pass chain

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
@@ -53,8 +54,10 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
         public IDictionary<string, string> Parse(Stream input)
         {
             // The same dictionary is cleared and returned on each parse, so an earlier result
-            // changes when the parser is used again.
+            // changes when the parser is used again. The path is cleared too, as a parse that
+            // threw leaves its segments behind.
             _data.Clear();
+            _context.Clear();
 
             // Date parsing is turned off so date-like strings keep their exact text.
             _reader = new JsonTextReader(new StreamReader(input)) { DateParseHandling = DateParseHandling.None };
@@ -130,7 +133,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
             if (_data.ContainsKey(key))
                 throw new FormatException("Duplicate key");
 
-            _data[key] = data.ToString();
+            _data[key] = ((JValue)data).ToString(CultureInfo.InvariantCulture);
         }
 
         private void EnterContext(string context)

@@ -94,5 +94,13 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Tests
             Assert.Null(secret.Result);
             Assert.NotNull(secret.ExceptionHolder);
         }
+
+        [Fact]
+        public void With_the_retry_override_and_no_callback_or_vault_parameters_there_is_no_client()
+        {
+            var options = new ConfigurationOptions { KeyVaultTransienceConfig = new ConfigurationOptions.KeyVaultTransience { OverrideKeyVaultRetryPolicyIntervals = true } };
+
+            Assert.Null(StandIn.WithOptions(options, () => new InternalAkvOptions { AuthenticationCallback = null }.KeyVaultClientInstance));
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,6 +33,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Tests
             cache.RefreshAll();
             Assert.Equal(30, containers["b"].Value.Values);
             Assert.Equal(new[] { "a", "b" }, cache.GetCurrentCacheKeys.Where(x => !x.StartsWith("others")).OrderBy(x => x));
+            Assert.Equal(new[] { "numbersa", "numbersb" }, ((Dictionary<string, Lazy<ICacheContainer<int>>>)cache).Keys.Where(x => x.StartsWith("numbers")).OrderBy(x => x));
 
             Assert.True(cache.TryRemove("a"));
             Assert.False(cache.TryGetValue("a", out _));
@@ -53,7 +55,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Tests
             Assert.Equal(3, alwaysExpired.GetCurrentValues);
             Assert.False(neverExpires.IsExpired);
             neverExpires.ForceRefresh();
-            Assert.Equal(2, neverExpires.GetCurrentValues);
+            Assert.Equal(4, neverExpires.GetCurrentValues);
             Assert.False(hourly.IsExpired);
             hourly.ForceRefresh();
             Assert.Equal(7, hourly.Values);

@@ -34,6 +34,9 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Tests
             try
             {
                 logger.Information("hello", new Dictionary<string, string> { ["own"] = "x" });
+                var reused = new Dictionary<string, string> { [RequestParameters.CorrelationIdKey] = "own" };
+                new TraceLogger(() => request).Information("first", reused);
+                new TraceLogger(() => request).Information("second", reused);
                 listener.Flush();
             }
             finally
@@ -49,6 +52,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Tests
             Assert.Contains(RequestParameters.TestHeaderName + "=a, b", line);
             Assert.Contains("tenant=contoso", line);
             Assert.Contains("merged=5", line);
+            Assert.Contains("second", line);
             Assert.Equal("Bearer token", request.AuthorizationHeader.Single());
             Assert.Same(headers, additional);
         }

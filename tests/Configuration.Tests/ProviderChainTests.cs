@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Microsoft.AzureEnterpriseBilling.Configuration.Providers;
 using Xunit;
 
@@ -58,11 +60,25 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Tests
         public void A_json_file_provider_answers_nested_keys_and_array_items()
         {
             var settings = AppConfiguration.RegisterAlias("json");
-            settings.RefreshProviders(new JsonFileAppSettingsProvider(Path.Combine(AppContext.BaseDirectory, "settings.json")));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                settings.RefreshProviders(new JsonFileAppSettingsProvider(Path.Combine(AppContext.BaseDirectory, "settings.json")));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal("db.local", (string)settings.Get("Database:Server"));
             Assert.Equal("1434", (string)settings.Get("database:ports:1"));
+            Assert.Equal("1.5", (string)settings.Get("Database:Ratio"));
             Assert.Contains("Database:Ports:0", settings.Keys);
+
+            var parser = new JsonConfigurationFileParser();
+            Assert.Throws<FormatException>(() => parser.Parse(new MemoryStream(Encoding.UTF8.GetBytes("{ \"a\": { \"b\": 1, \"B\": 2 } }"))));
+            Assert.Equal(new[] { "c" }, parser.Parse(new MemoryStream(Encoding.UTF8.GetBytes("{ \"c\": 3 }"))).Keys);
         }
 
         [Fact]
