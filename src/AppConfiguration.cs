@@ -103,9 +103,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration
         /// <returns></returns>
         public static ConfigResult<T> Get<T>(string key, InputOptions<T> inOptions = default)
         {
-            // The cast exposes the generic Get<T> on IAppConfiguration<string>, which the settings
-            // interface does not give directly.
-            return inOptions?.ConfigurationAlias is null ? ((IAppConfiguration<string>)AppSettingsConfiguration).Get<T>(key, inOptions) : ((IAppConfiguration<string>)GetCurrent(inOptions.ConfigurationAlias)).Get<T>(key, inOptions);
+            return inOptions?.ConfigurationAlias is null ? AppSettingsConfiguration.Get<T>(key, inOptions) : GetCurrent(inOptions.ConfigurationAlias).Get<T>(key, inOptions);
         }
 
         /// <summary>
@@ -148,7 +146,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration
                 inOptions = new InputOptions<T>()
                 {
                     ExpireDuration = expireDuration,
-                    CacheVersionRefreshOptions = (CacheVersionRefreshOptions) secretType
+                    CacheVersionRefreshOptions = secretType
                 };
             }
             else
@@ -156,7 +154,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration
                 inOptions.ExpireDuration = expireDuration;
                 if (inOptions.CacheVersionRefreshOptions is null)
                 {
-                    inOptions.CacheVersionRefreshOptions = (CacheVersionRefreshOptions) secretType;
+                    inOptions.CacheVersionRefreshOptions = secretType;
                 }
                 else
                 {
@@ -164,7 +162,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration
                     // replaced, so any VersionUpdateMode the caller set is discarded.
                     if (inOptions.CacheVersionRefreshOptions.VersionRefreshSecretType == null)
                     {
-                        inOptions.CacheVersionRefreshOptions = (CacheVersionRefreshOptions) secretType;
+                        inOptions.CacheVersionRefreshOptions = secretType;
                     }
                 }
             }

@@ -242,7 +242,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
         /// Assumes the configured prefix options are the concrete PrefixOptions type; any other
         /// implementation makes this cast throw.
         /// </summary>
-        private PrefixOptions PrefixOptionsResult => (PrefixOptions)((PrefixOptions)ProviderOptions.PrefixOptions).Result;
+        private PrefixOptions PrefixOptionsResult => ((PrefixOptions)ProviderOptions.PrefixOptions).Result;
 
         /// <summary>
         /// The set prefix.

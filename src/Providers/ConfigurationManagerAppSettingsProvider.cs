@@ -29,7 +29,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
         {
             // A missing app setting gives null, which the conversion to ConfigResult wraps; the
             // base class then treats it as not found.
-            return (ConfigResult<string>)ConfigurationManager.AppSettings[key];
+            return ConfigurationManager.AppSettings[key];
         }
     }
 }

@@ -96,7 +96,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
             // wins. Any exception is wrapped in the result rather than thrown.
             try
             {
-                return (ConfigResult<X509Certificate2>)_stores.Select(
+                return _stores.Select(
                                                        x =>
                                                            {
                                                                using var store = new X509Store(x.Item1, x.Item2);
@@ -116,7 +116,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
             }
             catch (Exception exception)
             {
-                return (ConfigResult<X509Certificate2>)exception;
+                return exception;
             }
         }
 

@@ -41,7 +41,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
         protected override ConfigResult<string> ProviderGet(string key, InputProviderOptions inOptions = null)
         {
             // An unset variable gives null, which is treated as not found.
-            return (ConfigResult<string>)System.Environment.GetEnvironmentVariable(key);
+            return System.Environment.GetEnvironmentVariable(key);
         }
     }
 }

@@ -70,7 +70,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Providers
             var result = new ConfigResult<string>();
             try
             {
-                result.Result = (string)GetSettingsFunc(key, inOptions);
+                result.Result = GetSettingsFunc(key, inOptions);
             }
             catch (Exception e)
             {
