@@ -108,8 +108,8 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration
 
         private string CacheKey { get; set; }
 
-        private Abstractions.IAppSettingsConfiguration _defaultAppSettingsConfiguration;
-        private Abstractions.IAppCertificatesConfiguration _defaultCertificateConfiguration;
+        private IAppSettingsConfiguration _defaultAppSettingsConfiguration;
+        private IAppCertificatesConfiguration _defaultCertificateConfiguration;
         private IAkvReader _akvSettingsReader;
         private IAkvReader _akvCertReader;
         private ILogger _logger;
@@ -171,14 +171,14 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration
         /// <summary>
         /// Configuration Setting holder
         /// </summary>
-        public Abstractions.IAppSettingsConfiguration AppSettingsConfiguration
+        public IAppSettingsConfiguration AppSettingsConfiguration
         {
             // Created lazily from AkvSettingsReader, so the reader is built first when neither has
             // been set.
             get => _defaultAppSettingsConfiguration ??
                    (_defaultAppSettingsConfiguration = DefaultCoreAppConfigurationType == null
                        ? new DefaultAppSettingsConfiguration(AkvSettingsReader)
-                       : (Abstractions.IAppSettingsConfiguration)Activator.CreateInstance(
+                       : (IAppSettingsConfiguration)Activator.CreateInstance(
                            DefaultCoreAppConfigurationType, AkvSettingsReader));
             set
             {
@@ -194,7 +194,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration
         /// <summary>
         /// Configuration Certificate holder
         /// </summary>
-        public Abstractions.IAppCertificatesConfiguration CertificateConfiguration
+        public IAppCertificatesConfiguration CertificateConfiguration
         {
             get => _defaultCertificateConfiguration ??
                    (_defaultCertificateConfiguration = new DefaultCertificateConfiguration(AkvCertReader));

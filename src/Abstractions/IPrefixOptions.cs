@@ -27,7 +27,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Abstractions
 
 
         /// <summary>Configuration Prefix</summary>
-        System.Collections.Generic.List<string> ConfigurationPrefixes { get; }
+        List<string> ConfigurationPrefixes { get; }
 
         /// <summary>
         /// Label identifying this prefix set.

@@ -16,7 +16,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Abstractions
         /// <summary>
         /// Functions that rewrite a key before lookup, presumably run in list order.
         /// </summary>
-        System.Collections.Generic.List<Func<string, string>> ProviderKeyTransforms { get; set; }
+        List<Func<string, string>> ProviderKeyTransforms { get; set; }
 
 
     }

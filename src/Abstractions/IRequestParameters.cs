@@ -13,12 +13,12 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Abstractions
         /// Each header list holds every value received for that header, since one header can
         /// repeat.
         /// </summary>
-        System.Collections.Generic.List<string> TestHeaderList { get; }
-        System.Collections.Generic.List<string> ContextTypeHeader { get; }
-        System.Collections.Generic.List<string> AuthorizationHeader { get; }
-        System.Collections.Generic.List<string> ActorEmailHeader { get; }
-        System.Collections.Generic.List<string> PolicyGroupHeader { get; }
-        System.Collections.Generic.List<string> WebHookHeader { get; }
+        List<string> TestHeaderList { get; }
+        List<string> ContextTypeHeader { get; }
+        List<string> AuthorizationHeader { get; }
+        List<string> ActorEmailHeader { get; }
+        List<string> PolicyGroupHeader { get; }
+        List<string> WebHookHeader { get; }
 
 
         /// <summary>

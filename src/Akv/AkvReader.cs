@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
@@ -293,7 +294,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Akv
                         // with EphemeralKeySet, then MachineKeySet alone.
                         return new X509Certificate2(bytes);
                     }
-                    catch (global::System.Security.Cryptography.CryptographicException)
+                    catch (CryptographicException)
                     {
                         try
                         {
@@ -302,11 +303,11 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Akv
                             return new X509Certificate2(bytes, (string)null,
                                 X509KeyStorageFlags.UserKeySet);
                         }
-                        catch (global::System.Security.Cryptography.CryptographicException)
+                        catch (CryptographicException)
                         {
                             try
                             {
-                                Logger.Information("InternalGetCertificate got CryptographicException for key " + key + " with X509KeyStorageFlags as (X509KeyStorageFlags)(2 | 32)");
+                                Logger.Information("InternalGetCertificate got CryptographicException for key " + key + " with X509KeyStorageFlags as MachineKeySet | EphemeralKeySet");
                                 cancellationToken.ThrowIfCancellationRequested();
                                 return new X509Certificate2(bytes, (string)null,
                                     X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.EphemeralKeySet);

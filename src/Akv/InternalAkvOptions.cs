@@ -7,6 +7,7 @@ using Microsoft.Azure.KeyVault.Models;
 using Microsoft.Azure.Services.AppAuthentication;
 using Microsoft.AzureEnterpriseBilling.Configuration.Abstractions;
 using Microsoft.AzureEnterpriseBilling.Configuration.Cache;
+using Microsoft.AzureEnterpriseBilling.Configuration.MsalIdentityModel;
 using System.Threading.Tasks;
 using EC.VL.Shared.Configuration.ManagedServiceIdentity;
 
@@ -205,7 +206,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Akv
             // With no parameters, the token is an empty string rather than an exception.
             if(KeyVaultParameters==null) return Task.FromResult(string.Empty);
             Logger.Information("InternalAkvOptions:Generating MSAL token");
-            var token = Microsoft.AzureEnterpriseBilling.Configuration.MsalIdentityModel.MsalTokenProvider.GetAccessToken(new Utility.AccessTokenParameters()
+            var token = MsalTokenProvider.GetAccessToken(new Utility.AccessTokenParameters()
             {
                 Authority = authority,
                 ClientId = KeyVaultParameters.ClientId,
