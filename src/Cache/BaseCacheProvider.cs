@@ -152,8 +152,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
             // prefixing twice does nothing: with store Default, "DefaultRates" stays unchanged and
             // "Rates" becomes "DefaultRates". A key equal to the store name itself is prefixed
             // again. A null key becomes just the store name.
-            key = key != null && key.IndexOf(CacheStoreName) == 0 && key.Length > CacheStoreName.Length ? key : CacheStoreName + key;
-            return key;
+            return key != null && key.IndexOf(CacheStoreName) == 0 && key.Length > CacheStoreName.Length ? key : CacheStoreName + key;
         }
     }
 }

@@ -50,21 +50,21 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
         {
             // Count is re-read each pass and ElementAt re-walks the dictionary, so adds or removes
             // during the loop can skip or repeat an entry.
-            for (var x = 0; x < CacheDictionary.Count; x++)
+            for (var index = 0; index < CacheDictionary.Count; index++)
             {
-                var y = CacheDictionary.ElementAt(x);
+                var entry = CacheDictionary.ElementAt(index);
                 // A failing refresh is logged and the loop goes on, so one bad loader does not
                 // stop the others.
                 try
                 {
                     // Reading Value builds the container on first use, so this can run the loader
                     // for entries never read before.
-                    y.Value?.Value.ForceRefresh();
+                    entry.Value?.Value.ForceRefresh();
                 }
                 catch (Exception e)
                 {
                     // The log message uses the pair's ToString, which includes the key.
-                    logger?.Exception(e, new Dictionary<string, string> { { "Message", $"Refresh of {y} failed." } });
+                    logger?.Exception(e, new Dictionary<string, string> { { "Message", $"Refresh of {entry} failed." } });
                 }
             }
         }
@@ -113,9 +113,9 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
         bool IGenericCacheContainerCacheProvider<TCacheValueType>.TryUpdate(string key, TCacheValueType values,
             out Lazy<ICacheContainer<TCacheValueType>> result, ILogger logger)
         {
-            var b = TryUpdate(key, values, out var r, logger);
-            result = r as Lazy<ICacheContainer<TCacheValueType>>;
-            return b;
+            var updated = TryUpdate(key, values, out var entry, logger);
+            result = entry as Lazy<ICacheContainer<TCacheValueType>>;
+            return updated;
         }
 
         /// <see cref="IGenericCacheContainerCacheProvider{TCacheValueType}.TryUpdate(string,Func{Task{TCacheValueType}},out Lazy{ICacheContainer{TCacheValueType}},ILogger)"/>
@@ -139,7 +139,7 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
                                CacheDictionary.TryUpdate(key, Utility.GetCacheContainer(CacheDictionary, valuesFunc, key, logger), CacheDictionary[key]);
                                Trace.Assert(CacheDictionary[key].Value.RefreshAction != null);
                            }), LazyThreadSafetyMode.PublicationOnly),
-                       CacheDictionary.TryGetValue(key, out var r) ? r : null);
+                       CacheDictionary.TryGetValue(key, out var current) ? current : null);
         }
 
         /// <see cref="IGenericCacheContainerCacheProvider{TCacheValueType}.TryGetValue"/>
@@ -187,18 +187,18 @@ namespace Microsoft.AzureEnterpriseBilling.Configuration.Cache
 
         protected override bool InternalTryGetValue(string key, out object result)
         {
-            var b = (this as IGenericCacheContainerCacheProvider<TCacheValueType>).TryGetValue(key, out var r);
-            result = r;
-            return b;
+            var found = (this as IGenericCacheContainerCacheProvider<TCacheValueType>).TryGetValue(key, out var entry);
+            result = entry;
+            return found;
         }
         protected override object InternalGetOrAdd(string key, Func<Task<TCacheValueType>> valuesFunc, ILogger logger, double? expireDuration = null) => (this as IGenericCacheContainerCacheProvider<TCacheValueType>).GetOrAdd(key, valuesFunc, logger, expireDuration);
         protected override bool InternalTryAdd(string key, Func<Task<TCacheValueType>> valuesFunc, ILogger logger, double? expireDuration = null) =>
             (this as IGenericCacheContainerCacheProvider<TCacheValueType>).TryAdd(key, valuesFunc, logger, expireDuration);
         protected override bool InternalTryUpdate(string key, Func<Task<TCacheValueType>> valuesFunc, out object result, ILogger logger = null)
         {
-            var b = (this as IGenericCacheContainerCacheProvider<TCacheValueType>).TryUpdate(key, valuesFunc, out var r, logger);
-            result = r;
-            return b;
+            var updated = (this as IGenericCacheContainerCacheProvider<TCacheValueType>).TryUpdate(key, valuesFunc, out var entry, logger);
+            result = entry;
+            return updated;
         }
 
         protected override bool InternalTryRemove(string key)

@@ -23,9 +23,7 @@ namespace EC.VL.Shared.Configuration.ManagedServiceIdentity
             // The callback is bound to this provider instance, so token caching and renewal belong
             // to the provider that the returned delegate captures.
             AzureServiceTokenProvider azureServiceTokenProvider = new AzureServiceTokenProvider(connectionString);
-            KeyVaultClient.AuthenticationCallback callback = new KeyVaultClient.AuthenticationCallback(azureServiceTokenProvider.KeyVaultTokenCallback);
-
-            return callback;
+            return new KeyVaultClient.AuthenticationCallback(azureServiceTokenProvider.KeyVaultTokenCallback);
         }
 
     }
